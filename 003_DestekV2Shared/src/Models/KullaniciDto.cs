@@ -76,3 +76,16 @@ public sealed class KullaniciOlusturResponse
     /// </summary>
     public Guid? Id { get; set; }
 }
+
+public sealed class KullaniciOlusturRequest
+{
+    public string Kodu { get; set; } = "";
+    public string AdSoyad { get; set; } = "";
+    public string Sifre { get; set; } = "";
+}
+
+public sealed class KullaniciAdminRequest
+{
+    public Guid KullaniciId { get; set; }
+    public bool IsAdmin { get; set; }
+}
