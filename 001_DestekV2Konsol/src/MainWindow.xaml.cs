@@ -471,19 +471,7 @@ public partial class MainWindow : Window
 
         var liste = q.ToList();
         RaporGrid.ItemsSource = liste;
-        // The total adds the minutes of the filtered rows only.
-        var toplamDk = liste.Sum(x => x.SureDakika);
-        var ozet = $"{liste.Count} oturum · toplam {toplamDk} dk";
-        if (_session.IsAdmin)
-        {
-            // Only ratings from 1 to 5 count toward the average. For example, ratings 5, 4 and a
-            // null give "4.5 ★ (2 puan)".
-            var puanli = liste.Where(x => x.MusteriPuan is >= 1 and <= 5).ToList();
-            if (puanli.Count > 0)
-                ozet += $" · ortalama {puanli.Average(x => x.MusteriPuan!.Value):0.0} ★ ({puanli.Count} puan)";
-        }
-
-        RaporOzetText.Text = ozet;
+        RaporOzetText.Text = RaporPdfExporter.Ozet(liste, _session.IsAdmin);
     }
 
     private void RaporPdf_Click(object sender, RoutedEventArgs e)

@@ -18,6 +18,7 @@ using WpfClipboard = System.Windows.Clipboard;
 using WpfDragDropEffects = System.Windows.DragDropEffects;
 using WpfDataFormats = System.Windows.DataFormats;
 using DestekV2.Shared;
+using DestekV2.Konsol.Services;
 using DestekV2.Shared.Models;
 
 namespace DestekV2.Konsol;

@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 
-namespace DestekV2.Konsol;
+namespace DestekV2.Konsol.Services;
 
 public sealed class SessionLogEntry
 {

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;
+using DestekV2.Konsol.Services;
 using DestekV2.Shared.Models;
 using Microsoft.Win32;
 
