@@ -11,20 +11,22 @@ namespace DestekV2.Konsol;
 public static class RaporPdfExporter
 {
     private const double Margin = 30, RowHeight = 16, Pad = 3;
+    /// <summary>A system font with the Turkish letters on each platform.</summary>
+    private static readonly string Family = OperatingSystem.IsWindows() ? "Arial" : "DejaVu Sans";
 
     private sealed record Kolon(string Baslik, double Genislik, Func<OturumRaporDto, string> Deger, bool AdminOnly = false);
 
     private static readonly Kolon[] Kolonlar =
     {
         new("Kullanıcı", 90, r => r.KullaniciAdi, AdminOnly: true),
-        new("Firma", 120, r => r.FirmaAdi),
-        new("Bilgisayar", 110, r => r.PcAdi),
-        new("Başlangıç", 80, r => $"{r.Baslangic:dd.MM.yyyy HH:mm}"),
-        new("Bitiş", 80, r => $"{r.Bitis:dd.MM.yyyy HH:mm}"),
-        new("Süre (dk)", 50, r => r.SureDakika.ToString()),
-        new("Durum", 65, r => r.Durum),
-        new("Puan", 40, r => r.PuanText, AdminOnly: true),
-        new("Yorum", 0, r => r.YorumText, AdminOnly: true),
+        new("Firma", 110, r => r.FirmaAdi),
+        new("Bilgisayar", 100, r => r.PcAdi),
+        new("Başlangıç", 90, r => $"{r.Baslangic:dd.MM.yyyy HH:mm}"),
+        new("Bitiş", 90, r => $"{r.Bitis:dd.MM.yyyy HH:mm}"),
+        new("Süre (dk)", 55, r => r.SureDakika.ToString()),
+        new("Durum", 70, r => r.Durum),
+        new("Puan", 40, r => r.MusteriPuan?.ToString() ?? "", AdminOnly: true),
+        new("Yorum", 0, r => r.MusteriYorum ?? "", AdminOnly: true),
     };
 
     /// <summary>The summary line of the filtered rows, as the report screen shows it.</summary>
@@ -47,9 +49,9 @@ public static class RaporPdfExporter
     public static void Kaydet(string path, IReadOnlyList<OturumRaporDto> rows, DateTime from, DateTime to, string adSoyad, bool isAdmin)
     {
         var kolonlar = Kolonlar.Where(k => isAdmin || !k.AdminOnly).ToList();
-        var baslikFont = new XFont("Arial", 14, XFontStyle.Bold);
-        var kalin = new XFont("Arial", 9, XFontStyle.Bold);
-        var font = new XFont("Arial", 9, XFontStyle.Regular);
+        var baslikFont = new XFont(Family, 14, XFontStyle.Bold);
+        var kalin = new XFont(Family, 9, XFontStyle.Bold);
+        var font = new XFont(Family, 9, XFontStyle.Regular);
 
         using var doc = new PdfDocument();
         doc.Info.Title = "Destek raporu";
