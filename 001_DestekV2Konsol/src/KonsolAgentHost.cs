@@ -39,7 +39,9 @@ public sealed class KonsolAgentHost : IAsyncDisposable
         _conn.Reconnected += _ => _conn.InvokeAsync(HubMethods.RegisterAgent, _token);
         _conn.Closed += _ =>
         {
+            // When automatic reconnect gives up, connecting starts over until the host is disposed.
             StopStream();
+            if (!_life.IsCancellationRequested) Start();
             return Task.CompletedTask;
         };
 
@@ -275,8 +277,15 @@ public sealed class KonsolAgentHost : IAsyncDisposable
 
     private static RemoteFsEntry? FileInfoOf(string path)
     {
-        var f = new FileInfo(path);
-        return f.Exists ? new RemoteFsEntry { Name = f.Name, FullPath = f.FullName, Size = f.Length } : null;
+        try
+        {
+            var f = new FileInfo(path);
+            return f.Exists ? new RemoteFsEntry { Name = f.Name, FullPath = f.FullName, Size = f.Length } : null;
+        }
+        catch
+        {
+            return null;
+        }
     }
 
     private static byte[] ReadFile(string path, long offset, int count)

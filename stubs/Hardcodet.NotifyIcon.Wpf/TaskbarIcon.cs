@@ -21,6 +21,7 @@ public class TaskbarIcon : FrameworkElement, IDisposable
 {
     private readonly Forms.NotifyIcon _icon = new();
     private System.Drawing.Icon? _image;
+    private ImageSource? _source;
 
     static TaskbarIcon()
     {
@@ -49,13 +50,13 @@ public class TaskbarIcon : FrameworkElement, IDisposable
 
     public ImageSource? IconSource
     {
-        get => null;
+        get => _source;
         set
         {
+            _source = value;
             _image?.Dispose();
             _image = value is BitmapSource bitmap ? ToIcon(bitmap) : null;
             _icon.Icon = _image;
-            UpdateVisible();
         }
     }
 
