@@ -43,6 +43,7 @@ public class MediaPacketTests
         Assert.False(Unpacks(good, b => b[4] = MediaPacket.Version + 1));
         Assert.False(Unpacks(good, b => BitConverter.TryWriteBytes(b.AsSpan(12, 4), 4)));
         Assert.False(Unpacks(good, b => BitConverter.TryWriteBytes(b.AsSpan(12, 4), -1)));
+        Assert.False(Unpacks(good, b => BitConverter.TryWriteBytes(b.AsSpan(12, 4), int.MaxValue - 8)));
     }
 
     private static bool Unpacks(byte[] packet, Action<byte[]> corrupt)

@@ -72,7 +72,7 @@ public static class MediaPacket
         int len = BitConverter.ToInt32(data.Slice(12, 4));
         // Rejects negative lengths and payloads running past the buffer; trailing bytes after the
         // payload are allowed and ignored.
-        if (len < 0 || HeaderSize + len > data.Length) return false;
+        if (len < 0 || len > data.Length - HeaderSize) return false;
 
         // Payload is a slice of the input, so it is valid only while the caller's buffer is.
         payload = data.Slice(HeaderSize, len);
