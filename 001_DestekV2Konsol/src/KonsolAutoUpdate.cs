@@ -33,7 +33,9 @@ public static class KonsolAutoUpdate
         if (!Version.TryParse(Normalize(remoteText), out var remote))
             return new CheckResult(false, null, null);
         var url = doc.RootElement.TryGetProperty("url", out var u) ? u.GetString() : null;
-        return new CheckResult(remote > CurrentVersion, remote, string.IsNullOrWhiteSpace(url) ? null : url);
+        // Only a web address is kept: the console hands it to the shell, which would run a file path.
+        var web = Uri.TryCreate(url, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp);
+        return new CheckResult(remote > CurrentVersion, remote, web ? url : null);
     }
 
     /// <summary>"2.1" and "2.1.3+abc" become four-part versions, so they compare with the assembly's.</summary>

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 
 namespace DestekV2.Agent;
@@ -86,7 +88,7 @@ public static class MusteriInAppUpdate
             }
 
             var downloadedVersion = GetFileVersion(downloaded);
-            if (downloadedVersion == null || downloadedVersion < remote)
+            if (downloadedVersion == null || downloadedVersion < remote || !IsSignedLikeCurrent(downloaded))
             {
                 try
                 {
@@ -224,6 +226,81 @@ public static class MusteriInAppUpdate
         }
 
         return null;
+    }
+
+    /// <summary>
+    /// The download is run only when its Authenticode signature is valid and its signer is the one
+    /// that signed the running program.
+    /// </summary>
+    private static bool IsSignedLikeCurrent(string path)
+    {
+        try
+        {
+            var exe = Environment.ProcessPath;
+            if (string.IsNullOrWhiteSpace(exe) || !VerifySignature(path))
+                return false;
+            var signer = X509Certificate.CreateFromSignedFile(path);
+            var own = X509Certificate.CreateFromSignedFile(exe);
+            return signer.Subject == own.Subject && signer.Issuer == own.Issuer;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    private static bool VerifySignature(string path)
+    {
+        var file = new WinTrustFileInfo { cbStruct = Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = path };
+        var filePtr = Marshal.AllocHGlobal(file.cbStruct);
+        try
+        {
+            Marshal.StructureToPtr(file, filePtr, false);
+            var data = new WinTrustData
+            {
+                cbStruct = Marshal.SizeOf<WinTrustData>(),
+                dwUIChoice = 2, // WTD_UI_NONE
+                dwUnionChoice = 1, // WTD_CHOICE_FILE
+                pFile = filePtr,
+            };
+            var action = new Guid("00AAC56B-CD44-11D0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+            return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(filePtr);
+            Marshal.FreeHGlobal(filePtr);
+        }
+    }
+
+    [DllImport("wintrust.dll")]
+    private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public int cbStruct;
+        public string pcwszFilePath;
+        public IntPtr hFile;
+        public IntPtr pgKnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public int cbStruct;
+        public IntPtr pPolicyCallbackData;
+        public IntPtr pSIPClientData;
+        public int dwUIChoice;
+        public int fdwRevocationChecks;
+        public int dwUnionChoice;
+        public IntPtr pFile;
+        public int dwStateAction;
+        public IntPtr hWVTStateData;
+        public IntPtr pwszURLReference;
+        public int dwProvFlags;
+        public int dwUIContext;
+        public IntPtr pSignatureSettings;
     }
 
     private static string? ReadJsonString(string json, string key)

@@ -36,6 +36,9 @@ public class ConsoleLocalTests
             var guncel = await KonsolAutoUpdate.CheckRemoteAsync();
             Assert.False(guncel.Outdated);
             Assert.Null(guncel.DownloadUrl);
+
+            manifest = """{ "version": "99.1", "url": "C:\\Windows\\yeni.exe" }""";
+            Assert.Null((await KonsolAutoUpdate.CheckRemoteAsync()).DownloadUrl);
         }
         finally
         {
