@@ -60,10 +60,13 @@ public partial class BitisDuzeltWindow : Window
         var saat = SaatCombo.SelectedIndex;
         var dakika = DakikaCombo.SelectedIndex;
         // Builds the end time from the picked date's midnight plus the combo indexes, e.g. 05.03
-        // with index 14 and 30 gives 05.03 14:30; seconds are always zero.
+        // with index 14 and 30 gives 05.03 14:30.
         var secilen = TarihPicker.SelectedDate.Value.Date
             .AddHours(saat)
             .AddMinutes(dakika);
+        // The combos hold no seconds, so the start's own minute stands for the start itself.
+        if (secilen < _baslangic && secilen.AddMinutes(1) > _baslangic)
+            secilen = _baslangic;
 
         // An end equal to the start is accepted; only strictly earlier values are rejected, and
         // the dialog stays open.

@@ -515,7 +515,8 @@ public partial class MainWindow : Window
             var cihazlar = await _session.Api.GetServisCihazlarAsync();
             ServisGrid.ItemsSource = cihazlar;
             var talepler = await _session.Api.GetBekleyenTaleplerAsync();
-            ApplyTalepler(talepler, notifyNew: true);
+            ApplyTalepler(talepler, notifyNew: _seededTalepler);
+            _seededTalepler = true;
             var onlineCount = cihazlar.Count(c => c.Online);
             OzetText.Text = $"{onlineCount}/{cihazlar.Count} çevrimiçi · {talepler.Count} talep";
             DurumText.Text = $"Oto yenileme: {DateTime.Now:HH:mm:ss}";

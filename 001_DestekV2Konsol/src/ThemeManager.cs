@@ -70,8 +70,8 @@ public static class ThemeManager
             SetBrush("AccentBrush", "#0D9488");
             SetBrush("AccentHoverBrush", "#0F766E");
             // An eight-digit hex value is ARGB; the leading byte sets transparency, for example
-            // #0D948822 is the accent colour with alpha 0x22.
-            SetBrush("AccentSoftBrush", "#0D948822");
+            // #220D9488 is the accent colour with alpha 0x22.
+            SetBrush("AccentSoftBrush", "#220D9488");
             SetBrush("DangerBrush", "#C23B3B");
             SetBrush("InputBgBrush", "#F0F3F6");
             SetBrush("OnlineBrush", "#1A8F4A");
@@ -90,7 +90,7 @@ public static class ThemeManager
             SetBrush("MutedBrush", "#8B95A1");
             SetBrush("AccentBrush", "#0D9488");
             SetBrush("AccentHoverBrush", "#14B8A6");
-            SetBrush("AccentSoftBrush", "#0D948833");
+            SetBrush("AccentSoftBrush", "#330D9488");
             SetBrush("DangerBrush", "#E05A5A");
             SetBrush("InputBgBrush", "#12171D");
             SetBrush("OnlineBrush", "#2FB567");
