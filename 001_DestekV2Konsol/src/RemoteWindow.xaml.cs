@@ -8,16 +8,15 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using System.Runtime.CompilerServices;
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
 using Microsoft.AspNetCore.SignalR.Client;
 using WpfClipboard = System.Windows.Clipboard;
 using WpfDragDropEffects = System.Windows.DragDropEffects;
 using WpfDataFormats = System.Windows.DataFormats;
 using DestekV2.Shared;
+using DestekV2.Shared.Media;
 using DestekV2.Konsol.Services;
 using DestekV2.Shared.Models;
 
@@ -575,12 +574,12 @@ public partial class RemoteWindow : Window
     }
 
     /// <summary>
-    /// Only codec 2 is drawn. The first such frame sets _mediaActive, and from then on hub frames
+    /// Only JPEG frames are drawn. The first such frame sets _mediaActive, and from then on hub frames
     /// are ignored while media stays connected.
     /// </summary>
     private void OnMediaFrame(byte codec, bool keyframe, int width, int height, byte[] payload)
     {
-        if (codec != 2 || payload.Length == 0) return;
+        if (codec != MediaPacket.CodecJpeg || payload.Length == 0) return;
         _mediaActive = true;
         _ = Dispatcher.BeginInvoke(() =>
         {
@@ -735,7 +734,7 @@ public partial class RemoteWindow : Window
 
         // Only the left button stores a point. It is the fallback position for a release outside
         // the image.
-        if (button == 1)
+        if (button == RemoteMouseButtons.Left)
         {
             _lastClickX = nx;
             _lastClickY = ny;
@@ -933,9 +932,9 @@ public partial class RemoteWindow : Window
 
     private static int ToRemoteButton(MouseButton button) => button switch
     {
-        MouseButton.Middle => 3,
-        MouseButton.Right => 2,
-        _ => 1
+        MouseButton.Middle => RemoteMouseButtons.Middle,
+        MouseButton.Right => RemoteMouseButtons.Right,
+        _ => RemoteMouseButtons.Left
     };
 
     private void Islemler_Click(object sender, RoutedEventArgs e)
