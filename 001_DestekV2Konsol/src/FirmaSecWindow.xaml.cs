@@ -10,7 +10,7 @@ public partial class FirmaSecWindow : Window
     private readonly ApiClient _api;
     private List<FirmaDto> _tumFirmalar = new();
 
-    public DestekV2.Shared.Models.FirmaDto? SecilenFirma { get; private set; }
+    public FirmaDto? SecilenFirma { get; private set; }
 
     public FirmaSecWindow(ApiClient api, string? altBaslik = null)
     {

@@ -387,9 +387,8 @@ public partial class TransferWindow : Window
     {
         if (_receiveMode)
         {
-            var selected = RemoteList.SelectedItems.Cast<object?>()
-                .Where(x => x is FsRow r && !r.IsDirectory)
-                .Cast<FsRow>()
+            var selected = RemoteList.SelectedItems.OfType<FsRow>()
+                .Where(r => !r.IsDirectory)
                 .ToList();
             // This covers the case where SelectedItems holds no file but SelectedItem does.
             if (selected.Count == 0 && RemoteList.SelectedItem is FsRow one && !one.IsDirectory)
