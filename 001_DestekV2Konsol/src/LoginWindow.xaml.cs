@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using DestekV2.Agent;
 
 namespace DestekV2.Konsol
 {

@@ -1,10 +1,7 @@
-using System.Runtime.CompilerServices;
 using System.Windows;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Diagnostics;
-using System.Net.Http.Json;
 using DestekV2.Konsol.Services;
 using DestekV2.Shared.Models;
 using Microsoft.Win32;

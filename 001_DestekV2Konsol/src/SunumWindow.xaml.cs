@@ -1,6 +1,5 @@
 using System.Windows;
 using DestekV2.Agent;
-using DestekV2.Shared.Contracts;
 namespace DestekV2.Konsol;
 
 /// <summary>Kullanıcı sunum yapar; karşı taraf hub üzerinden canlı ekranı görür.</summary>

@@ -1,15 +1,8 @@
 using Hardcodet.Wpf.TaskbarNotification;
 using WpfApplication = System.Windows.Application;
-using WpfButton = System.Windows.Controls.Button;
-using WpfClipboard = System.Windows.Clipboard;
-using WpfColor = System.Windows.Media.Color;
 using WpfContextMenu = System.Windows.Controls.ContextMenu;
 using WpfMenuItem = System.Windows.Controls.MenuItem;
-using WpfMessageBox = System.Windows.MessageBox;
 using WpfSeparator = System.Windows.Controls.Separator;
-using WpfStackPanel = System.Windows.Controls.StackPanel;
-using WpfTextBlock = System.Windows.Controls.TextBlock;
-using WpfVisibility = System.Windows.Visibility;
 
 namespace DestekV2.Konsol;
 

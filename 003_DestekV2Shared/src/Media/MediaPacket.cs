@@ -1,5 +1,3 @@
-using System.Buffers;
-
 namespace DestekV2.Shared.Media;
 
 /// <summary>
