@@ -1,8 +1,5 @@
 namespace DestekV2.Shared.Models;
 
-// -------------------------
-// Client -> Server : Bloklar
-// -------------------------
 public sealed class AgentKayitRequest
 {
     /// <summary>
@@ -94,9 +91,6 @@ public sealed class TalepOlusturRequest
     public string? Notu { get; set; }
 }
 
-// -------------------------
-// Client -> Server : Bloklar (devam)
-// -------------------------
 public sealed class ServisBaglanRequest
 {
     public Guid DestekKullaniciId { get; set; }
@@ -104,9 +98,6 @@ public sealed class ServisBaglanRequest
     public string Sifre { get; set; } = "";
 }
 
-// -------------------------
-// Server -> Client : Bloklar (devam)
-// -------------------------
 public sealed class OturumBaslatResponse
 {
     public bool Ok { get; set; }
@@ -114,10 +105,6 @@ public sealed class OturumBaslatResponse
     public string AgentToken { get; set; } = "";
     public string Mesaj { get; set; } = "";
 }
-
-// -------------------------
-// Agent/Panel -> Server : Bloklar
-// -------------------------
 
 public sealed class InputGonderRequest
 {
